@@ -32,7 +32,7 @@ public sealed class FileFixPage : UserControl
         this.auditType = auditType;
         this.siteUrl = siteUrl;
 
-        var (scroll, stack) = Ui.Page("Fix my website files", showBack: true);
+        var (scroll, stack) = Ui.Page("Fix my website files", back: true);
         body = new StackPanel();
         stack.Children.Add(body);
         Content = scroll;

@@ -218,20 +218,20 @@ public sealed class FixerPage : UserControl
         var adminBox = Ui.Field("Admin panel address", SavedAdminUrl() ?? DefaultAdminUrl);
         var budgetBox = Ui.Field("Spending limit for this session (USD)", "1.00");
         var msg = new ContentControl();
-        side.Children.Add(adminBox.panel);
+        side.Children.Add(adminBox.Box);
         side.Children.Add(Ui.Btn("Open admin panel", false, () =>
         {
-            if (Uri.TryCreate(adminBox.read(), UriKind.Absolute, out var u) && u.Scheme is "http" or "https")
+            if (Uri.TryCreate(adminBox.Value(), UriKind.Absolute, out var u) && u.Scheme is "http" or "https")
                 web.CoreWebView2?.Navigate(u.AbsoluteUri);
             else
                 msg.Content = Ui.Error("Enter the full address, for example https://example.com/admin");
         }));
         side.Children.Add(Ui.Muted("2. When you are signed in and see your admin panel, press Continue."));
-        side.Children.Add(budgetBox.panel);
+        side.Children.Add(budgetBox.Box);
         side.Children.Add(msg);
         side.Children.Add(Ui.Btn("Continue", true, async () =>
         {
-            if (!Uri.TryCreate(web.CoreWebView2?.Source ?? adminBox.read(), UriKind.Absolute, out var adminUri)
+            if (!Uri.TryCreate(web.CoreWebView2?.Source ?? adminBox.Value(), UriKind.Absolute, out var adminUri)
                 || adminUri.Scheme is not ("http" or "https"))
             {
                 msg.Content = Ui.Error("Open your admin panel first.");
@@ -257,7 +257,7 @@ public sealed class FixerPage : UserControl
                 var d = await App.Api.Post("/audits/" + auditId + "/fixer", new
                 {
                     admin_url = adminUri.GetLeftPart(UriPartial.Path),
-                    budget = budgetBox.read()
+                    budget = budgetBox.Value()
                 });
                 SaveAdminUrl(adminUri.GetLeftPart(UriPartial.Path));
                 adminHost = adminUri.Host;

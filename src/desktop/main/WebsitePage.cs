@@ -32,7 +32,7 @@ public sealed class WebsitePage : PageBase
             }
             catch (ApiException e) { System.Windows.MessageBox.Show(e.Display); }
         });
-        var (scroll, page) = Ui.Page(Fmt.S(site, "name"), header: remove);
+        var (scroll, page) = Ui.Page(Fmt.S(site, "name"), action: remove);
         var running = audits.FirstOrDefault(a => Fmt.S(a, "status") is "queued" or "running");
 
         var pick = new ComboBox { Width = 320, HorizontalAlignment = HorizontalAlignment.Left };

@@ -24,7 +24,7 @@ public static class Fmt
     /// <summary>1 credit = 1 cent.</summary>
     public static string Credits(string usd)
     {
-        if (!double.TryParse(usd, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) return "—";
+        if (!decimal.TryParse(usd, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) return "—";
         return Math.Floor(d * 100).ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + " credits";
     }
 

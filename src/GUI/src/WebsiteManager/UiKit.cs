@@ -110,7 +110,7 @@ public static class Ui
 
     // ---------- text ----------
     public static TextBlock H2(string t) => new() { Text = t, TextWrapping = TextWrapping.Wrap, FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 8) };
-    public static TextBlock Text(string t, bool bold = false) => new() { Text = t, TextWrapping = TextWrapping.Wrap, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal };
+    public static TextBlock Text(string t, bool bold = false, bool wrap = true) => new() { Text = t, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal };
     public static TextBlock Muted(string t) => new() { Text = t, TextWrapping = TextWrapping.Wrap, Foreground = Res("Muted"), FontSize = 13, Margin = new Thickness(0, 2, 0, 2) };
     public static TextBlock Error(string t) => new() { Text = t, TextWrapping = TextWrapping.Wrap, Foreground = Hex("#C2261D"), Margin = new Thickness(0, 4, 0, 8) };
     public static TextBlock Good(string t) => new() { Text = t, TextWrapping = TextWrapping.Wrap, Foreground = Hex("#15803D"), Margin = new Thickness(0, 4, 0, 8) };
@@ -170,11 +170,11 @@ public static class Ui
     public static UIElement Loading() => new TextBlock { Text = "Loading…", Foreground = Res("Muted"), Margin = new Thickness(28) };
 
     /// <summary>Login-style labelled text box.</summary>
-    public static (StackPanel panel, Func<string> get) Field(string label, string value = "", bool password = false)
+    public static (StackPanel Box, Func<string> Value) Field(string label, string value = "", bool secret = false)
     {
         var s = new StackPanel();
         s.Children.Add(Text(label));
-        if (password)
+        if (secret)
         {
             var p = new PasswordBox();
             s.Children.Add(p);
@@ -184,4 +184,13 @@ public static class Ui
         s.Children.Add(t);
         return (s, () => t.Text.Trim());
     }
+}
+
+public enum Tone
+{
+    Neutral,
+    Good,
+    Warn,
+    Bad,
+    Brand,
 }

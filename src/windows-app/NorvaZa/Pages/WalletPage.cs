@@ -1,5 +1,8 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace WebsiteManager;
 
@@ -24,7 +27,7 @@ public sealed class WalletPage : PageBase
 
         page.Children.Add(Ui.Hero(
             new Gauge(130, credited > 0 ? (available / credited) * 100 : 0,
-                      Math.Floor(available * 100).ToString("N0", CultureInfo.InvariantCulture),
+                      Math.Floor((decimal)available * 100).ToString("N0", CultureInfo.InvariantCulture),
                       "credits", (Palette.Lime, Palette.Cyan)),
             Fmt.Credits(Fmt.S(wallet, "available")) + " available",
             $"Used {Fmt.Credits(Fmt.S(wallet, "total_used"))} of {Fmt.Credits(Fmt.S(wallet, "total_credited"))} added. " + "100 credits = $1.",
