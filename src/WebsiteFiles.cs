@@ -121,13 +121,13 @@ public sealed class WebsiteFiles
                 text = edit.Replace + "\n" + text;
                 continue;
             }
-            var at = text.IndexOf(edit.Find, StringComparison.Ordinal);
-            LastFound = Regex.Matches(text, Regex.Escape(edit.Find)).Count;
+            var found = Regex.Matches(text, Regex.Escape(edit.Find));
+            LastFound = found.Count;
             if (LastFound != 1)
             {
                 return (text, edit);
             }
-            text = text[..at] + edit.Replace + text[(at + edit.Find.Length)..];
+            text = text[..found[0].Index] + edit.Replace + text[(found[0].Index + edit.Find.Length)..];
         }
         return (text, null);
     }
