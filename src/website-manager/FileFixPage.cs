@@ -278,7 +278,17 @@ public sealed class FileFixPage : UserControl
 
                 if (group.Key.EndsWith(".php", StringComparison.OrdinalIgnoreCase))
                 {
-                    var lint = await App.Api.Post("/fixer/files-lint", new { session, code = result });
+                    JsonNode lint;
+                    try
+                    {
+                        lint = await App.Api.Post("/fixer/files-lint", new { session, code = result });
+                    }
+                    catch (ApiException err)
+                    {
+                        return err.Code is "fixer_budget" or "insufficient_balance" or "invalid_session"
+                            ? "Stopped: " + err.Display
+                            : "Skipped: " + err.Display;
+                    }
                     if (!Fmt.B(lint, "ok"))
                     {
                         problems.Add($"{group.Key} would have a code error on line {Fmt.I(lint, "line")}: {Fmt.S(lint, "error")}");
@@ -361,7 +371,16 @@ public sealed class FileFixPage : UserControl
                 var changed = files.Build(chosen, out var failed);
                 foreach (var (rel, text) in changed.Where(c => c.Key.EndsWith(".php", StringComparison.OrdinalIgnoreCase)).ToList())
                 {
-                    var lint = await App.Api.Post("/fixer/files-lint", new { session, code = text });
+                    JsonNode lint;
+                    try
+                    {
+                        lint = await App.Api.Post("/fixer/files-lint", new { session, code = text });
+                    }
+                    catch (ApiException err)
+                    {
+                        msg.Content = Ui.Error(err.Display);
+                        return;
+                    }
                     if (!Fmt.B(lint, "ok"))
                     {
                         msg.Content = Ui.Error($"{rel} would have a code error with this choice (line {Fmt.I(lint, "line")}). Tick the changes of this file together, or untick them all.");

@@ -326,8 +326,10 @@ public sealed class FixerPage : UserControl
             retried = false;
             AddLog($"Page {taskIndex + 1}: {result}");
             if (result != "stopped.")
+            {
                 outcomes.Add((pageOutcome ?? FromResult(Fmt.S(task, "page"), result)) with { Task = task });
-            taskIndex++;
+                taskIndex++;
+            }
         }
         if (running) ShowFinish();
         running = false;
@@ -420,6 +422,7 @@ public sealed class FixerPage : UserControl
                 if (!await AskRetry(e.Display)) return "skipped after an error.";
                 continue;
             }
+            if (!running) return "stopped.";
 
             var action = decision["action"];
             money.Text = $"Used {Fmt.Usd(Fmt.S(decision, "spent"))} of {Fmt.Usd(Fmt.S(decision, "budget"))}";
