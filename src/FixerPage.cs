@@ -20,9 +20,7 @@ namespace WebsiteManager;
 public sealed class FixerPage : UserControl
 {
     private const int MaxStepsPerTask = 12;
-    private static readonly Regex Forbidden = new(
-        "delete|remove|trash|destroy|erase|purge|log ?out|sign ?out|deactivate|uninstall|ban\\b|empty|ڈیلیٹ|حذف",
-        RegexOptions.IgnoreCase);
+    private static readonly Regex Forbidden = new(FixerScripts.Forbidden, RegexOptions.IgnoreCase);
     private static readonly string DataDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WebsiteManager");
 
@@ -461,36 +459,13 @@ public sealed class FixerPage : UserControl
                     else
                     {
                     status.Text = "Opening: " + Fmt.S(action, "why");
-                    var r = await ActAndWait(FixerScripts.With(@"((id) => {
-  const forbidden = new RegExp('FORBIDDEN', 'i'), ownerOnly = new RegExp('OWNERONLY', 'i');
-  const el = document.querySelector('[data-aiwm-id=""' + id + '""]');
-  if (!el) return 'blocked: this item is no longer on the page';
-  const text = (el.innerText || el.value || el.getAttribute('aria-label') || el.title || '') + ' ' + (el.getAttribute('href') || '') + ' ' + (el.name || '') + ' ' + (el.id || '') + ' ' + (el.className || '');
-  if (forbidden.test(text)) return 'blocked: deleting or signing out is never done by the assistant';
-  if (new RegExp('CREATENEW', 'i').test((el.innerText || '').trim() + ' ' + (el.getAttribute('href') || ''))) return 'blocked: the assistant only edits existing items, it never creates new ones';
-  const isLink = el.tagName === 'A';
-  if (!isLink && (ownerOnly.test(text) || (el.type || '').toLowerCase() === 'submit')) return 'blocked: saving is done by the owner';
-  el.scrollIntoView({ block: 'center' });
-  el.click();
-  return isLink ? 'navigating' : 'ok';
-})(__ID__)", ("__ID__", Fmt.I(action, "id")?.ToString() ?? "0")));
+                    var r = await ActAndWait(FixerScripts.With(FixerScripts.Click, ("__ID__", Fmt.I(action, "id")?.ToString() ?? "0")));
                     Remember("click", "#" + Fmt.I(action, "id") + " " + Fmt.S(action, "why"), r);
                     }
                     break;
                 case "search":
                     status.Text = "Searching for " + Fmt.S(action, "text");
-                    var found = await ActAndWait(FixerScripts.With(@"((id, text) => {
-  const el = document.querySelector('[data-aiwm-id=""' + id + '""]');
-  if (!el || el.tagName !== 'INPUT') return 'blocked: not a search box';
-  const hint = (el.type + ' ' + el.name + ' ' + el.id + ' ' + el.placeholder + ' ' + (el.getAttribute('aria-label') || '')).toLowerCase();
-  if (!(el.type === 'search' || /^(q|s|k|search|query|keyword|keywords|term)$/.test(el.name || '') || /search|find|filter/.test(hint))) return 'blocked: not a search box';
-  Object.getOwnPropertyDescriptor(HTMLInputElement.prototype, 'value').set.call(el, text);
-  el.dispatchEvent(new Event('input', { bubbles: true }));
-  el.dispatchEvent(new Event('change', { bubbles: true }));
-  if (el.form) { el.form.requestSubmit ? el.form.requestSubmit() : el.form.submit(); return 'navigating'; }
-  el.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter', code: 'Enter', keyCode: 13, bubbles: true }));
-  return 'ok';
-})(__ID__, __TEXT__)", ("__ID__", Fmt.I(action, "id")?.ToString() ?? "0"),
+                    var found = await ActAndWait(FixerScripts.With(FixerScripts.Search, ("__ID__", Fmt.I(action, "id")?.ToString() ?? "0"),
                         ("__TEXT__", JsonSerializer.Serialize(Fmt.S(action, "text")))));
                     Remember("search", Fmt.S(action, "text"), found);
                     break;
@@ -545,52 +520,10 @@ public sealed class FixerPage : UserControl
 
     //  3. Looking at the page
 
-    private const string SnapshotScript = @"(() => {
-  const forbidden = new RegExp('FORBIDDEN', 'i'), ownerOnly = new RegExp('OWNERONLY', 'i'), createNew = new RegExp('CREATENEW', 'i');
-  const vis = (el) => !!(el.offsetWidth || el.offsetHeight || el.getClientRects().length) && getComputedStyle(el).visibility !== 'hidden';
-  const clean = (s, n) => (s || '').replace(/\s+/g, ' ').trim().slice(0, n);
-  let next = 1;
-  const tag = (el) => { if (!el.dataset.aiwmId) el.dataset.aiwmId = String(next); next = Math.max(next, +el.dataset.aiwmId) + 1; return +el.dataset.aiwmId; };
-  document.querySelectorAll('[data-aiwm-id]').forEach((el) => { next = Math.max(next, +el.dataset.aiwmId + 1); });
-  const labelOf = (el) => {
-    let t = '';
-    if (el.id) { const l = document.querySelector('label[for=""' + CSS.escape(el.id) + '""]'); if (l) t = l.innerText; }
-    if (!t) { const l = el.closest('label'); if (l) { const c = l.cloneNode(true); c.querySelectorAll('input,textarea,select').forEach((x) => x.remove()); t = c.innerText; } }
-    return clean(t || el.getAttribute('aria-label') || el.placeholder || el.name || el.id, 120);
-  };
-  const fields = [];
-  document.querySelectorAll('input, textarea, select').forEach((el) => {
-    const type = (el.type || '').toLowerCase();
-    if (['password', 'hidden', 'file', 'submit', 'button', 'reset', 'image', 'checkbox', 'radio'].includes(type)) return;
-    if (!vis(el)) return;
-    const value = el.tagName === 'SELECT' ? (el.selectedOptions[0] ? el.selectedOptions[0].text : '') : el.value;
-    fields.push({ id: tag(el), tag: el.tagName.toLowerCase(), type, name: el.name || '', label: labelOf(el), value: clean(value, 400), length: (el.value || '').length });
-  });
-  const links = [];
-  document.querySelectorAll('a[href]').forEach((a) => {
-    if (links.length >= 150 || !vis(a)) return;
-    const href = a.href || '';
-    if (!/^https?:/i.test(href)) return;
-    const text = clean(a.innerText || a.title || a.getAttribute('aria-label'), 80);
-    links.push({ id: tag(a), text, href: href.slice(0, 300), blocked: forbidden.test(text + ' ' + href) || createNew.test(text) || createNew.test(href) || undefined });
-  });
-  const buttons = [];
-  document.querySelectorAll('button, input[type=submit], input[type=button], [role=button]').forEach((b) => {
-    if (buttons.length >= 50 || !vis(b)) return;
-    const text = clean(b.innerText || b.value || b.getAttribute('aria-label') || b.title, 60);
-    buttons.push({ id: tag(b), text, owner_only: (forbidden.test(text) || ownerOnly.test(text) || (b.type || '').toLowerCase() === 'submit') || undefined });
-  });
-  const headings = [...document.querySelectorAll('h1, h2')].filter(vis).slice(0, 10).map((h) => clean(h.innerText, 120));
-  const notices = [...document.querySelectorAll('.alert, .notice, .error, .success, [role=alert]')].filter(vis).slice(0, 5).map((n) => clean(n.innerText, 200));
-  const h1 = (document.querySelector('h1') || {}).innerText || '';
-  const creating = /\b(new|add|create)\b/i.test(document.title + ' ' + h1) || (() => { const m = document.querySelector('input[name=title], input[name=name], input[name=post_title]'); return !!m && !m.value.trim(); })();
-  return JSON.stringify({ url: location.href, title: document.title, creating_new_item: creating || undefined, headings, notices, fields: fields.slice(0, 80), links, buttons });
-})()";
-
     /// <summary>Everything the assistant is allowed to know about the screen, plus tags for clicking.</summary>
     private async Task<JsonNode> Snapshot()
     {
-        return JsonNode.Parse(JsonNode.Parse(await web.CoreWebView2.ExecuteScriptAsync(FixerScripts.With(SnapshotScript)))
+        return JsonNode.Parse(JsonNode.Parse(await web.CoreWebView2.ExecuteScriptAsync(FixerScripts.With(FixerScripts.Snapshot)))
             ?.GetValue<string>() ?? "{}") ?? new JsonObject();
     }
 
@@ -642,23 +575,7 @@ public sealed class FixerPage : UserControl
     {
         var id = Fmt.I(action, "id") ?? 0;
         Change change;
-        var probeJs = FixerScripts.With(@"((id, pageSlug) => {
-  const h1 = (document.querySelector('h1') || {}).innerText || '';
-  if (/\b(new|add|create)\b/i.test(document.title + ' ' + h1) || (() => { const m = document.querySelector('input[name=title], input[name=name], input[name=post_title]'); return !!m && !m.value.trim(); })()) return JSON.stringify({ ok: false, why: 'This is a form for creating a new item, not the existing page. Go back and open the existing item.' });
-  const slugBox = [...document.querySelectorAll('input[name]')].find((b) => /^(slug|post_name|permalink|url_key|seo_slug)$/i.test(b.name) && b.value.trim());
-  if (slugBox) {
-    const own = slugBox.value.trim().replace(/^\/+|\/+$/g, '').split('/').pop().toLowerCase();
-    if (own !== pageSlug) return JSON.stringify({ ok: false, why: 'This form is for the item ""' + own + '"", not for the task page' + (pageSlug ? ' ""' + pageSlug + '""' : ' (the home page)') + '. Never write into another item. If the task page has no edit form of its own, answer cannot.' });
-  }
-  const el = document.querySelector('[data-aiwm-id=""' + id + '""]');
-  if (!el) return JSON.stringify({ ok: false, why: 'This field is no longer on the page.' });
-  const tagName = el.tagName.toLowerCase(), type = (el.type || '').toLowerCase();
-  if (!['input', 'textarea'].includes(tagName) || ['password', 'hidden', 'file', 'checkbox', 'radio', 'submit', 'button'].includes(type))
-    return JSON.stringify({ ok: false, why: 'Only text boxes can be filled.' });
-  el.scrollIntoView({ block: 'center' });
-  el.style.outline = '3px solid #f59e0b';
-  return JSON.stringify({ ok: true, value: el.value, name: el.name || '', type, max: el.maxLength > 0 ? el.maxLength : null });
-})(__ID__, __PAGESLUG__)", ("__ID__", id.ToString()), ("__PAGESLUG__", JsonSerializer.Serialize(taskSlug)));
+        var probeJs = FixerScripts.With(FixerScripts.Field, ("__ID__", id.ToString()), ("__PAGESLUG__", JsonSerializer.Serialize(taskSlug)));
         var info = JsonNode.Parse(await Exec(probeJs));
         if (!Fmt.B(info, "ok"))
             return "refused: " + Fmt.S(info, "why");
@@ -688,17 +605,7 @@ public sealed class FixerPage : UserControl
             value = edit.Text;
         }
 
-        var wrote = await Exec(FixerScripts.With(@"((id, value) => {
-  const el = document.querySelector('[data-aiwm-id=""' + id + '""]');
-  if (!el) return 'missing';
-  const proto = el.tagName === 'TEXTAREA' ? HTMLTextAreaElement.prototype : HTMLInputElement.prototype;
-  Object.getOwnPropertyDescriptor(proto, 'value').set.call(el, value);
-  el.dispatchEvent(new Event('input', { bubbles: true }));
-  el.dispatchEvent(new Event('change', { bubbles: true }));
-  el.style.outline = '3px solid #16a34a';
-  el.scrollIntoView({ block: 'center' });
-  return 'ok';
-})(__ID__, __VALUE__)", ("__ID__", id.ToString()), ("__VALUE__", JsonSerializer.Serialize(value))));
+        var wrote = await Exec(FixerScripts.With(FixerScripts.Fill, ("__ID__", id.ToString()), ("__VALUE__", JsonSerializer.Serialize(value))));
         if (wrote != "ok")
             return "could not type: the field disappeared";
 
@@ -749,10 +656,7 @@ public sealed class FixerPage : UserControl
         var lost = new List<string>();
         foreach (var c in pending)
         {
-            var probe = JsonNode.Parse(await Exec(FixerScripts.With(@"((name) => {
-  const el = document.querySelector('input[name=""' + CSS.escape(name) + '""], textarea[name=""' + CSS.escape(name) + '""]');
-  return el ? JSON.stringify({ found: true, value: el.value }) : JSON.stringify({ found: false });
-})(__NAME__)", ("__NAME__", JsonSerializer.Serialize(c.Name)))));
+            var probe = JsonNode.Parse(await Exec(FixerScripts.With(FixerScripts.ValueByName, ("__NAME__", JsonSerializer.Serialize(c.Name)))));
             if (Fmt.B(probe, "found") && Fmt.S(probe, "value").Trim() == c.New.Trim())
             {
                 c.Saved = true;
@@ -933,18 +837,8 @@ public sealed class FixerPage : UserControl
         {
             if (web.CoreWebView2.Source != change.Url)
                 await Navigate(() => web.CoreWebView2.Navigate(change.Url));
-            await Exec(FixerScripts.With(SnapshotScript));
-            var r = await Exec(FixerScripts.With(@"((id, value) => {
-  const el = document.querySelector('[data-aiwm-id=""' + id + '""]');
-  if (!el) return 'missing';
-  const proto = el.tagName === 'TEXTAREA' ? HTMLTextAreaElement.prototype : HTMLInputElement.prototype;
-  Object.getOwnPropertyDescriptor(proto, 'value').set.call(el, value);
-  el.dispatchEvent(new Event('input', { bubbles: true }));
-  el.dispatchEvent(new Event('change', { bubbles: true }));
-  el.style.outline = '3px solid #16a34a';
-  el.scrollIntoView({ block: 'center' });
-  return 'ok';
-})(__ID__, __VALUE__)", ("__ID__", change.FieldId.ToString()), ("__VALUE__", JsonSerializer.Serialize(change.Old))));
+            await Exec(FixerScripts.With(FixerScripts.Snapshot));
+            var r = await Exec(FixerScripts.With(FixerScripts.Fill, ("__ID__", change.FieldId.ToString()), ("__VALUE__", JsonSerializer.Serialize(change.Old))));
             MessageBox.Show(r == "ok"
                 ? "The old text is back in the box. Press Save in your admin panel to keep it."
                 : "The box was not found. Open the page and paste the old text:\n\n" + change.Old,
