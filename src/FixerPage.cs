@@ -236,13 +236,13 @@ public sealed class FixerPage : UserControl
                 return;
             }
             var signedIn = (await Snapshot())["links"]?.AsArray() is { } snapshotLinks
-                && snapshotLinks.Any(l => System.Text.RegularExpressions.Regex.IsMatch(
+                && snapshotLinks.Any(l => Regex.IsMatch(
                     Fmt.S(l, "text") + " " + Fmt.S(l, "href"), "log ?out|sign ?out|logoff",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase));
-            var looksLikeAdmin = System.Text.RegularExpressions.Regex.IsMatch(
+                    RegexOptions.IgnoreCase));
+            var looksLikeAdmin = Regex.IsMatch(
                 adminUri.AbsolutePath + adminUri.Query,
                 "admin|dashboard|panel|backend|manage|cpanel",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
             if (!signedIn || !looksLikeAdmin && adminUri.AbsolutePath.Trim('/').Length == 0)
             {
                 msg.Content = Ui.Error(signedIn
@@ -260,7 +260,7 @@ public sealed class FixerPage : UserControl
                 SaveAdminUrl(adminUri.GetLeftPart(UriPartial.Path));
                 adminHost = adminUri.Host;
                 adminStart = adminUri.AbsoluteUri;
-            ShowPlan(d);
+                ShowPlan(d);
             }
             catch (ApiException e) { msg.Content = Ui.Error(e.Display); }
         }));
@@ -281,7 +281,7 @@ public sealed class FixerPage : UserControl
             $"Wallet: {Fmt.Usd(Fmt.S(d["step"], "wallet_available"))}."));
         side.Children.Add(Ui.Muted(
             "You approve every change before it is typed, and you press Save yourself. The assistant can never delete anything."));
-        foreach (var m in d["manual"]?.AsArray() ?? new JsonArray())
+        foreach (var m in manualItems)
         {
             var draftText = Fmt.S(m, "text");
             var draftBox = new TextBox { Text = draftText, IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
@@ -390,8 +390,8 @@ public sealed class FixerPage : UserControl
             {
                 lastPage = await Snapshot();
                 foreach (var l in lastPage["links"]?.AsArray() ?? new JsonArray())
-                    if (Fmt.B(l, "blocked") != true && Uri.TryCreate(Fmt.S(l, "href"), UriKind.Absolute, out var hu))
-                        seenLinks.Add(hu.AbsoluteUri);
+                    if (!Fmt.B(l, "blocked") && Uri.TryCreate(Fmt.S(l, "href"), UriKind.Absolute, out var linkUri))
+                        seenLinks.Add(linkUri.AbsoluteUri);
                 var pageUrl = Fmt.S(lastPage, "url");
                 sameUrl = pageUrl == lastUrl ? sameUrl + 1 : 0;
                 lastUrl = pageUrl;
@@ -438,7 +438,7 @@ public sealed class FixerPage : UserControl
                         || uri.Host != adminHost || Forbidden.IsMatch(address))
                         Remember("navigate", address, "refused: only pages of the admin website, never delete or sign-out addresses");
                     else if (!seenLinks.Contains(uri.AbsoluteUri)
-                        && uri.AbsoluteUri.TrimEnd('/') != (adminStart ?? "").TrimEnd('/'))
+                        && uri.AbsoluteUri.TrimEnd('/') != adminStart.TrimEnd('/'))
                         Remember("navigate", address, "refused: this address is not a link on the page; never guess addresses — click a link from the page instead");
                     else if (!InAdmin(uri.AbsoluteUri))
                         Remember("navigate", address, "refused: this address is outside the admin panel; use the admin menus (for the home page or list pages look for SEO, Settings or General)");
@@ -458,9 +458,9 @@ public sealed class FixerPage : UserControl
                             "refused: this link leaves the admin panel; the public website has nothing to edit. Use the admin menus (for the home page or list pages look for SEO, Settings or General)");
                     else
                     {
-                    status.Text = "Opening: " + Fmt.S(action, "why");
-                    var r = await ActAndWait(FixerScripts.With(FixerScripts.Click, ("__ID__", Fmt.I(action, "id")?.ToString() ?? "0")));
-                    Remember("click", "#" + Fmt.I(action, "id") + " " + Fmt.S(action, "why"), r);
+                        status.Text = "Opening: " + Fmt.S(action, "why");
+                        var r = await ActAndWait(FixerScripts.With(FixerScripts.Click, ("__ID__", Fmt.I(action, "id")?.ToString() ?? "0")));
+                        Remember("click", "#" + Fmt.I(action, "id") + " " + Fmt.S(action, "why"), r);
                     }
                     break;
                 case "search":
@@ -574,7 +574,6 @@ public sealed class FixerPage : UserControl
     private async Task<string> Propose(JsonNode action)
     {
         var id = Fmt.I(action, "id") ?? 0;
-        Change change;
         var probeJs = FixerScripts.With(FixerScripts.Field, ("__ID__", id.ToString()), ("__PAGESLUG__", JsonSerializer.Serialize(taskSlug)));
         var info = JsonNode.Parse(await Exec(probeJs));
         if (!Fmt.B(info, "ok"))
@@ -585,8 +584,8 @@ public sealed class FixerPage : UserControl
         var field = Fmt.S(action, "field");
         var old = Fmt.S(info, "value");
         var value = Fmt.S(action, "new_value");
-        if (System.Text.RegularExpressions.Regex.IsMatch(field + " " + Fmt.S(info, "name"), "slug|url|permalink|address",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+        if (Regex.IsMatch(field + " " + Fmt.S(info, "name"), "slug|url|permalink|address",
+            RegexOptions.IgnoreCase))
         {
             var edit = new TextBox { Text = value, TextWrapping = TextWrapping.Wrap, MinHeight = 40 };
             var tcs = new TaskCompletionSource<bool>();
@@ -609,9 +608,9 @@ public sealed class FixerPage : UserControl
         if (wrote != "ok")
             return "could not type: the field disappeared";
 
-        change = new Change(web.CoreWebView2.Source, id, Fmt.S(action, "field"), Fmt.S(info, "name"), old, value);
+        var change = new Change(web.CoreWebView2.Source, id, field, Fmt.S(info, "name"), old, value);
         changes.Add(change);
-        AddLog(Fmt.S(action, "field") + ": typed “" + value + "” (press Save in your admin panel to keep it).", change);
+        AddLog(field + ": typed “" + value + "” (press Save in your admin panel to keep it).", change);
         return "accepted and typed";
     }
 
@@ -945,7 +944,7 @@ public sealed class FixerPage : UserControl
                 Ui.Btn("Fix my website files", true, () => MainWindow.Instance.Open(new FileFixPage(auditId, websiteId, auditType, siteUrl)))));
             return;
         }
-        if (Fmt.B(info["status"], "layer_active") != true)
+        if (!Fmt.B(info["status"], "layer_active"))
         {
             var msg = Ui.Muted("");
             box.Children.Add(Ui.Card(Ui.Text("Switch on the SEO layer", true),
@@ -1048,7 +1047,7 @@ public sealed class FixerPage : UserControl
         {
             await App.Api.Put("/websites/" + websiteId + "/seo-layer/headers", new { items = new[] { "hsts", "nosniff", "frame", "referrer", "upgrade", "hide_php" } });
             var d = await App.Api.Post("/websites/" + websiteId + "/seo-layer/check", null);
-            status.Text = Fmt.B(d, "active") == true ? "Security lines added. Run the check again to see them counted." : Fmt.S(d, "message");
+            status.Text = Fmt.B(d, "active") ? "Security lines added. Run the check again to see them counted." : Fmt.S(d, "message");
             AddLog("SEO layer: security lines added (HSTS, nosniff, frame, referrer, upgrade-insecure-requests, PHP version hidden).");
         }
         catch (ApiException e) { status.Text = e.Display; }
