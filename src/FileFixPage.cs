@@ -145,23 +145,23 @@ public sealed class FileFixPage : UserControl
     /// <summary>Finds the text in the files, asks the AI, and checks the answer. Returns what happened.</summary>
     private async Task<string> CodeJob(JsonNode job, string title, TextBlock money)
     {
-        var wantedEarlier = job["search"]?.AsArray().Select(w => w!.ToString()).ToList() ?? [];
-        var metaName = title.StartsWith("Title / description of");
-        var mustFind = (job["must_find"]?.AsArray().Select(w => w!.ToString()).ToList() ?? []);
-        if (mustFind.Count == 0 && metaName)
+        var wanted = job["search"]?.AsArray().Select(w => w!.ToString()).ToList() ?? [];
+        var metaJob = title.StartsWith("Title / description of");
+        var mustFind = job["must_find"]?.AsArray().Select(w => w!.ToString()).ToList() ?? [];
+        if (mustFind.Count == 0 && metaJob)
         {
-            mustFind = wantedEarlier.Where(w => w != "<title").ToList();
+            mustFind = wanted.Where(w => w != "<title").ToList();
         }
         mustFind = mustFind.Where(p => p.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3).ToList();
 
-        if (metaName && (mustFind.Count == 0 || !mustFind.Any(files.Has)))
+        if (metaJob && (mustFind.Count == 0 || !mustFind.Any(files.Has)))
         {
             return "Not in your files: this page's text comes from the database or the admin panel. Change it with \"Fix with AI in my admin panel\".";
         }
 
-        var text = files.Excerpts(wantedEarlier, f => files.Apply(f.Rel, edits.Where(e => e.Find != "")).Item1);
-        Trace("job " + title + ": excerpts from " + string.Join(", ", text.Select(x => x.Item1).Distinct()));
-        if (text.Count == 0)
+        var excerpts = files.Excerpts(wanted, f => files.Apply(f.Rel, edits.Where(e => e.Find != "")).Item1);
+        Trace("job " + title + ": excerpts from " + string.Join(", ", excerpts.Select(x => x.Item1).Distinct()));
+        if (excerpts.Count == 0)
         {
             return "Not found in your files. It probably comes from the database: change it in your admin panel (\"Fix with AI\").";
         }
@@ -180,7 +180,7 @@ public sealed class FileFixPage : UserControl
             Trace("  note: " + note);
         }
 
-        if (metaName && live.Count > 0 && live.All(l => l.Literal is null))
+        if (metaJob && live.Count > 0 && live.All(l => l.Literal is null))
         {
             return "Not in your files: what visitors see on this page is not written in the code (it comes from a setting or the database). Change it with \"Fix with AI in my admin panel\".";
         }
@@ -194,7 +194,7 @@ public sealed class FileFixPage : UserControl
                 {
                     session,
                     job = new { goal = Fmt.S(job, "goal"), pages = job["pages"] },
-                    excerpts = text.Select(x => new { file = x.Item1, line = x.Item2, text = x.Item3 }),
+                    excerpts = excerpts.Select(x => new { file = x.Item1, line = x.Item2, text = x.Item3 }),
                     problems = notes,
                 });
             }
