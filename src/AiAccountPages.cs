@@ -42,9 +42,9 @@ public sealed class AiPage : PageBase
 
         // Your own API key
         var provider = new ComboBox { Width = 320, HorizontalAlignment = HorizontalAlignment.Left };
-        foreach (var provider_ in response["providers"]!.AsObject())
+        foreach (var entry in response["providers"]!.AsObject())
         {
-            provider.Items.Add(new ComboBoxItem { Content = provider_.Value!.ToString(), Tag = provider_.Key });
+            provider.Items.Add(new ComboBoxItem { Content = entry.Value!.ToString(), Tag = entry.Key });
         }
         provider.SelectedIndex = Math.Max(0, provider.Items.Cast<ComboBoxItem>().ToList()
             .FindIndex(item => (string)item.Tag! == Fmt.S(config, "provider")));
@@ -64,7 +64,7 @@ public sealed class AiPage : PageBase
             platformModel.Items.Add(new ComboBoxItem
             {
                 Content = $"{Fmt.S(option, "label")} · {Fmt.S(option, "model")} (${Fmt.S(option, "input_per_million")} in / ${Fmt.S(option, "output_per_million")} out per million tokens)",
-                Tag = $"{Fmt.S(option, "provider_id")}|{Fmt.S(option, "model")}",
+                Tag = $"{Fmt.S(option, "entryid")}|{Fmt.S(option, "model")}",
             });
         }
         platformModel.SelectedIndex = Math.Max(0, platformModel.Items.Cast<ComboBoxItem>().ToList()

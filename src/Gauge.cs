@@ -19,7 +19,7 @@ public static class Palette
     public static readonly Color Rose = Color.FromRgb(244, 63, 94);
 
     public static readonly Typeface Bold = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
-    public static readonly Typeface Regular = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
+    public static readonly Typeface SemiBold = new(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
     public static readonly Brush TextBrush = Frozen(new SolidColorBrush(Color.FromRgb(20, 24, 36)));
     public static readonly Brush MutedBrush = Frozen(new SolidColorBrush(Color.FromRgb(93, 100, 118)));
 
@@ -152,7 +152,7 @@ public sealed class Gauge : FrameworkElement
         if (hasCaption)
         {
             var small = new FormattedText(Caption, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-                Palette.Regular, Math.Max(10, diameter / 11), Palette.MutedBrush, dpi);
+                Palette.SemiBold, Math.Max(10, diameter / 11), Palette.MutedBrush, dpi);
             dc.DrawText(small, new Point(center.X - small.Width / 2, numberTop + number.Height - 2));
         }
     }

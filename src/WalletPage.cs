@@ -13,10 +13,8 @@ public sealed class WalletPage : PageBase
         var balance = await App.Api.Get("/me/wallet");
         var options = await App.Api.Get("/payments/options");
 
-        var ordersResponse = await App.Api.Get("/payments/orders");
-        var orders = (JsonArray)ordersResponse["orders"]!;
-        var referralResponse = await App.Api.Get("/me/referral");
-        var referral = referralResponse["referral"];
+        var orders = (JsonArray)(await App.Api.Get("/payments/orders"))["orders"]!;
+        var referral = (await App.Api.Get("/me/referral"))["referral"];
 
         var wallet = balance["wallet"]!;
 
@@ -30,7 +28,7 @@ public sealed class WalletPage : PageBase
                       Math.Floor((decimal)available * 100).ToString("N0", CultureInfo.InvariantCulture),
                       "credits", (Palette.Lime, Palette.Cyan)),
             Fmt.Credits(Fmt.S(wallet, "available")) + " available",
-            $"Used {Fmt.Credits(Fmt.S(wallet, "total_used"))} of {Fmt.Credits(Fmt.S(wallet, "total_credited"))} added. " + "100 credits = $1.",
+            $"Used {Fmt.Credits(Fmt.S(wallet, "total_used"))} of {Fmt.Credits(Fmt.S(wallet, "total_credited"))} added. 100 credits = $1.",
             "Checks are free. Fixing with AI uses credits, and always shows the price first."));
 
         var buy = new StackPanel();
