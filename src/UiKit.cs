@@ -39,14 +39,13 @@ public static class Ui
     {
         var inner = new StackPanel();
         foreach (var c in children) inner.Children.Add(c);
-        var b = new Border
+        return new Border
         {
             Background = Res("Surface"), BorderBrush = Res("Border"), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(16), Padding = new Thickness(20), Margin = new Thickness(0, 0, 0, 14),
             Child = inner,
             Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = System.Windows.Media.Color.FromRgb(0x31, 0x2E, 0x81), BlurRadius = 18, ShadowDepth = 3, Direction = 270, Opacity = .07 }
         };
-        return b;
     }
 
     /// <summary>Gradient hero banner with a big meter, a title and supporting lines.</summary>

@@ -35,9 +35,9 @@ namespace WebsiteManager
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
             row.ColumnDefinitions.Add(new ColumnDefinition());
-            Grid.SetColumn(url.Item1, 2);
-            row.Children.Add(name.Item1);
-            row.Children.Add(url.Item1);
+            Grid.SetColumn(url.Box, 2);
+            row.Children.Add(name.Box);
+            row.Children.Add(url.Box);
             stack.Children.Add(Ui.Card(
                 Ui.H2("Add a website"),
                 row,
@@ -47,7 +47,7 @@ namespace WebsiteManager
                     try
                     {
                         var created = await App.Api.Post(
-                            "/websites", new { name = name.Item2(), url = url.Item2() });
+                            "/websites", new { name = name.Value(), url = url.Value() });
                         MainWindow.Instance?.Open(new WebsitePage(Fmt.S(created["website"], "id")));
                     }
                     catch (ApiException ex) { msg.Content = Ui.Error(ex.Display); }
