@@ -64,7 +64,7 @@ public sealed class AiPage : PageBase
             platformModel.Items.Add(new ComboBoxItem
             {
                 Content = $"{Fmt.S(option, "label")} · {Fmt.S(option, "model")} (${Fmt.S(option, "input_per_million")} in / ${Fmt.S(option, "output_per_million")} out per million tokens)",
-                Tag = $"{Fmt.S(option, "entryid")}|{Fmt.S(option, "model")}",
+                Tag = $"{Fmt.S(option, "provider_id")}|{Fmt.S(option, "model")}",
             });
         }
         platformModel.SelectedIndex = Math.Max(0, platformModel.Items.Cast<ComboBoxItem>().ToList()
