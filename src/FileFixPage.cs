@@ -200,9 +200,7 @@ public sealed class FileFixPage : UserControl
             }
             catch (ApiException err)
             {
-                return err.Code is "fixer_budget" or "insufficient_balance" or "invalid_session"
-                    ? "Stopped: " + err.Display
-                    : "Skipped: " + err.Display;
+                return Failed(err);
             }
 
             money.Text = "Used " + Fmt.Usd(Fmt.S(plan, "spent")) + " of " + Fmt.Usd(Fmt.S(plan, "budget"));
@@ -285,9 +283,7 @@ public sealed class FileFixPage : UserControl
                     }
                     catch (ApiException err)
                     {
-                        return err.Code is "fixer_budget" or "insufficient_balance" or "invalid_session"
-                            ? "Stopped: " + err.Display
-                            : "Skipped: " + err.Display;
+                        return Failed(err);
                     }
                     if (!Fmt.B(lint, "ok"))
                     {
@@ -428,6 +424,12 @@ public sealed class FileFixPage : UserControl
     }
 
     // ---------------------------------------------------------------- helpers
+
+    /// <summary>A budget or session error stops the run; any other error skips the job.</summary>
+    private static string Failed(ApiException err) =>
+        err.Code is "fixer_budget" or "insufficient_balance" or "invalid_session"
+            ? "Stopped: " + err.Display
+            : "Skipped: " + err.Display;
 
     /// <returns>A problem description, or null when the change is safe.</returns>
     private static string? DropsShared(string find, string replace)
