@@ -26,7 +26,7 @@ public sealed class AuditPage : PageBase
     public AuditPage(string id)
     {
         this.id = id;
-        timer.Tick += async (_, _) => { timer.Stop(); await Poll(); };
+        timer.Tick += async (_, _) => { timer.Stop(); if (IsLoaded) await Poll(); };
         Unloaded += (_, _) => timer.Stop();
     }
 

@@ -76,6 +76,7 @@ public sealed class ChatPage : PageBase
         timer.Tick += async (_, _) =>
         {
             timer.Stop();
+            if (!IsLoaded) return;
             try
             {
                 var doc = await App.Api.Get("/support/threads/" + id);
