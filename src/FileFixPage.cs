@@ -335,7 +335,7 @@ public sealed class FileFixPage : UserControl
                 Code(edit.Replace)));
         }
 
-        var notChanged = results.Where(r => !r.Item2.Contains("suggested") && !r.Item2.Contains("prepared")).ToList();
+        var notChanged = results.Where(r => !r.Item2.Contains("change(s) suggested in") && !r.Item2.Contains("lines prepared for")).ToList();
         if (notChanged.Count > 0)
         {
             var details = Ui.Stack();
